@@ -221,11 +221,11 @@ namespace TorveTix
                     break;
                 case GameStatus.Installed:
                     SetControls(System.Windows.Visibility.Collapsed, true, "ButtonVRArena", Localization.rm.GetString("Download") + " ", System.Windows.Visibility.Visible);
-                    PopulateGameButtons(game);
+                    PopulateGameExecutables(game);
                     break;
                 case GameStatus.UpdateAvailable:
                     SetControls(System.Windows.Visibility.Visible, true, "ButtonVRArenaUpdate", Localization.rm.GetString("Update") + " ", System.Windows.Visibility.Visible);
-                    PopulateGameButtons(game);
+                    PopulateGameExecutables(game);
                     break;
                 case GameStatus.Updating:
                     SetControls(System.Windows.Visibility.Visible, true, "ButtonVRArenaPause", Localization.rm.GetString("Pause") + " ");
@@ -242,7 +242,7 @@ namespace TorveTix
         {
             if (downloader?.IsRunning == true) return;
 
-            string outputPath = Path.Combine(GlobalValues.DownloadLocation, $"{game.GameId}.zip");
+            string outputPath = GlobalValues.DownloadLocation + game.GameName + ".zip";
 
             downloader = new Downloader(url, outputPath, game, 10000);
             downloader.DownloadedSizeChanged += progressBar.Downloader_DownloadedSizeChanged;
@@ -361,6 +361,7 @@ namespace TorveTix
             }
 
             gameToInstall.Status = GameStatus.Installing;
+            downloadedGame = gameToInstall;
 
             SetControls(gameToInstall);
 
@@ -418,7 +419,7 @@ namespace TorveTix
 
         public void UninstallGame(GameDefinition game)
         {
-            string gamePath = Path.Combine(GlobalValues.InstallLocation, game.GameId.ToString());
+            string gamePath = Path.Combine(GlobalValues.InstallLocation, game.GameName);
             
             if (Directory.Exists(gamePath))
             {

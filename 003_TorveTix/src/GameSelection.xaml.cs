@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using Ookii.Dialogs.Wpf;
 namespace TorveTix
 {
     /// <summary>

@@ -637,7 +637,7 @@ namespace TorveTix
                         PlayerStats.intStats["headshotHits"],
                         PlayerStats.floatStats["damageGiven"],
                         0f,
-                        WinningTeam(PlayerStats.stringStats["team"])));
+                        roundInfo.score.Equals("No scores") ? 0 : WinningTeam(PlayerStats.stringStats["team"])));
                 }
 
                 // Without team scores, the result is decided from kills instead.
