@@ -29,7 +29,7 @@ namespace TorveTix.Tests
             return stats;
         }
 
-        public static void SetGame(string gameName, int? redScore, int? blueScore, params ArenaStats[] players)
+        internal static void SetGame(string gameName, int? redScore, int? blueScore, params ArenaStats[] players)
         {
             var game = new ArenaGameStats { gameName = gameName, currentRound = 2, currentMap = "Canyon" };
             if (redScore.HasValue)
