@@ -13,7 +13,7 @@ namespace TorveTix.Tests
     /// <summary>Paths of the repository and of the programs the solution builds.</summary>
     public static class Repo
     {
-        static string Meta(string key) => typeof(Repo).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
+        public static string Meta(string key) => typeof(Repo).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == key).Value;
 
         public static string Root => Path.GetFullPath(Meta("RepoRoot"));
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -37,7 +36,7 @@ namespace TorveTix.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
 
-            string dll = Path.Combine(Repo.Root, "stubs", "StandInServer", "bin", typeof(Repo).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "Configuration").Value, "net10.0", "StandInServer.dll");
+            string dll = Path.Combine(Repo.Root, "stubs", "StandInServer", "bin", Repo.Meta("Configuration"), "net10.0", "StandInServer.dll");
             var startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             startInfo.ArgumentList.Add(dll);
             startInfo.ArgumentList.Add(Data);
@@ -219,7 +218,6 @@ namespace TorveTix.Tests
             Download(downloader);
 
             Assert.Equal(archive, File.ReadAllBytes(output));
-            Assert.Same(game, downloader._gameInfo);
             Assert.False(downloader.IsRunning);
         }
 

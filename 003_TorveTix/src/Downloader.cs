@@ -85,13 +85,8 @@ namespace TorveTix
         public void Pause()
         {
             cancellation?.Cancel();
-            try
-            {
-                downloadTask?.Wait();
-            }
-            catch (AggregateException)
-            {
-            }
+            // Download handles its own exceptions, so waiting for it never throws.
+            downloadTask?.Wait();
         }
 
         private async Task Download(CancellationToken token)

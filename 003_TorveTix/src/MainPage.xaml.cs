@@ -158,8 +158,8 @@ namespace TorveTix
 
         private void GameSelection_GameIsSelected(object sender, EventArgs e)
         {
-            string selected = gameSelection.gameSelected;
-            currentGame = gameDefinitions.FirstOrDefault(g => g.GameName == selected || g.GameName.Replace(" ", "") == selected);
+            // LoadCurrentGame then takes the game of the tile selected.
+            currentGame = null;
             LoadCurrentGame();
         }
 

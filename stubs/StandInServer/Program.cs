@@ -85,9 +85,6 @@ void Handle(HttpListenerContext context)
                 JsonNode bounds = ReadJson("compatibility.json")[request.QueryString["game"] ?? ""];
                 Answer(response, bounds == null ? 404 : 200, bounds?.ToJsonString() ?? "{}");
                 break;
-            case "/":
-                Answer(response, 200, "{\"server\":\"stand-in\"}");
-                break;
             default:
                 ServeFile(request, response, path);
                 break;
