@@ -117,7 +117,7 @@ namespace TorveTix.Tests
         public void InstallsGameArchiveSkippingEntriesOutsideTheFolder()
         {
             string zip = Path.Combine(dir, "Space Race.zip");
-            Repo.Zip(zip, ("Space Race/Race.exe", "exe"), ("Space Race/data/level.txt", "level"), ("../evil.txt", "evil"));
+            Repo.Zip(zip, ("Space Race/Race.exe", "exe"), ("Space Race/data/", ""), ("Space Race/data/level.txt", "level"), ("../evil.txt", "evil"));
             string games = Path.Combine(dir, "games");
 
             var run = Repo.Mono(Repo.Installer, null, zip, games, "None", "0");

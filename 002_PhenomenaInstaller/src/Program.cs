@@ -156,7 +156,7 @@ namespace PhenomenaInstaller
                             Directory.CreateDirectory(targetFolder);
                         }
 
-                        if (targetPath.EndsWith("\\"))
+                        if (targetPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                         {
                             if (!Directory.Exists(targetPath))
                             {
@@ -220,7 +220,7 @@ namespace PhenomenaInstaller
                             Directory.CreateDirectory(targetFolder);
                         }
 
-                        if (targetPath.EndsWith("\\"))
+                        if (targetPath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
                         {
                             if (!Directory.Exists(targetPath))
                             {

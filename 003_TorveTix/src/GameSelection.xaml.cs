@@ -105,7 +105,7 @@ namespace TorveTix
                 {
                     if (string.IsNullOrEmpty(gameSelected))
                     {
-                        gameSelected = gameDefinition.GameName;
+                        gameSelected = gameButton.Name;
                     }
                     comingSoonText.Visibility = Visibility.Hidden;
                     gameImage.Opacity = 1;
