@@ -167,6 +167,24 @@ namespace TorveTix.Tests
             Assert.Contains("Two arguments needed.", run.Output);
         }
 
+        [Theory]
+        [InlineData("None")]
+        [InlineData("TorveTix")]
+        public void EntryThatCannotBeWrittenKeepsTheArchiveAndIsNotReportedComplete(string restart)
+        {
+            // A folder of that name is already installed where the archive holds a file.
+            string games = Path.Combine(dir, "games");
+            Directory.CreateDirectory(Path.Combine(games, "Game", "data"));
+            string zip = Path.Combine(dir, "game.zip");
+            Repo.Zip(zip, ("Game/data", "file"));
+
+            var run = Repo.Mono(Repo.Installer, null, zip, games, restart, "2");
+
+            Assert.Contains("Found invalid data while decoding", run.Output);
+            Assert.DoesNotContain("Complete", run.Output);
+            Assert.True(File.Exists(zip));
+        }
+
         [Fact]
         public void ReportsMissingArgumentsAndMissingArchive()
         {

@@ -45,16 +45,16 @@ namespace PhenomenaInstaller
                 return;
             }
 
-            Install();
+            bool installed = Install();
 
-            if (FileToRestart != "None")
+            if (installed && FileToRestart != "None")
             {
                 RestartInstalled();
             }
             
         }
 
-        static void Install()
+        static bool Install()
         {
             try
             {
@@ -112,7 +112,7 @@ namespace PhenomenaInstaller
                 File.Delete(GameZIP);
                 
                 PostInstall();
-
+                return true;
             }
             catch (Exception e) { 
 
@@ -121,7 +121,7 @@ namespace PhenomenaInstaller
                 {
                     RestartAsAdmin();
                 }
-
+                return false;
             }
         }
 
@@ -184,6 +184,7 @@ namespace PhenomenaInstaller
                 {
 
                     System.Console.Out.WriteLine("Found invalid data while decoding : " + e.Message);
+                    throw;
                 }
             }
             
@@ -262,6 +263,7 @@ namespace PhenomenaInstaller
                 {
 
                     System.Console.Out.WriteLine("Found invalid data while decoding : " + e.Message);
+                    throw;
                 }
             }
 
@@ -373,7 +375,7 @@ namespace PhenomenaInstaller
 
             var startInfo = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName);
             startInfo.Verb = "runas";
-            startInfo.Arguments = "\"" + GameZIP + "\" \"" + GameDirectory + "\" \"" + FileToRestart + "\" \"" + restartcount.ToString() + "\"";
+            startInfo.Arguments = "\"" + GameZIP + "\" \"" + GameDirectory + new string('\\', GameDirectory.Length - GameDirectory.TrimEnd('\\').Length) + "\" \"" + FileToRestart + "\" \"" + restartcount.ToString() + "\"";
 
             Process.Start(startInfo);
             
