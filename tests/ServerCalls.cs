@@ -98,10 +98,24 @@ namespace TorveTix.Tests
         [Fact]
         public async Task LoginFillsTheUserAndAWrongPasswordLeavesNoEmail()
         {
-            await SignIn();
+            var trace = new StringWriter();
+            var listener = new TextWriterTraceListener(trace);
+            Trace.Listeners.Add(listener);
+            try
+            {
+                await SignIn();
+            }
+            finally
+            {
+                Trace.Listeners.Remove(listener);
+            }
             Assert.Equal("owner@arena.test", StaticUserInfo.Email);
             Assert.Equal("Test Arena", StaticUserInfo.ArenaName);
             Assert.Equal("key-1001", StaticUserInfo.SessionKey);
+            Assert.DoesNotContain("key-1001", trace.ToString());
+
+            await ArenaAppManager.LoginOnlineAsync("quote@arena.test", "say \"hi\" C:\\");
+            Assert.Equal("quote@arena.test", StaticUserInfo.Email);
 
             await ArenaAppManager.LoginOnlineAsync("owner@arena.test", "wrong");
             Assert.Null(StaticUserInfo.Email);
@@ -177,6 +191,7 @@ namespace TorveTix.Tests
             Assert.Equal("2.0.0.0", (string)saved["maxlauncher"]);
 
             Assert.False(await ArenaAppManager.GetGameCompatibilityInformation("Old Game", "1"));
+            Assert.True(await ArenaAppManager.GetGameCompatibilityInformation("Open Game", "1"));
 
             GlobalValues.DownloadDomain = "http://127.0.0.1:9/";
             try

@@ -41,6 +41,7 @@ namespace TorveTix
             switch (game.Status)
             {
                 case GameStatus.NotDownloaded:
+                    IsQuest = isQuest;
                     SetDownloader(game, downloadUrl);
                     game.Status = GameStatus.Downloading;
                     downloader?.Start();
@@ -56,7 +57,16 @@ namespace TorveTix
                 case GameStatus.Downloaded:
                     InstallGame(game);
                     break;
+                case GameStatus.Updating:
+                    game.Status = GameStatus.PauseUpdating;
+                    downloader?.Pause();
+                    break;
+                case GameStatus.PauseUpdating:
+                    game.Status = GameStatus.Updating;
+                    downloader?.Start();
+                    break;
                 case GameStatus.UpdateAvailable:
+                    IsQuest = isQuest;
                     SetDownloader(game, downloadUrl);
                     game.Status = GameStatus.Updating;
                     downloader?.Start();
@@ -85,9 +95,11 @@ namespace TorveTix
                     ConfigureButton("Download", true);
                     break;
                 case GameStatus.Downloading:
+                case GameStatus.Updating:
                     ConfigureButton("Pause", true);
                     break;
                 case GameStatus.Paused:
+                case GameStatus.PauseUpdating:
                     ConfigureButton("Resume Download", true);
                     break;
                 case GameStatus.Downloaded:
@@ -251,6 +263,7 @@ namespace TorveTix
                 game.Status = GameStatus.Downloaded;
                 UpdateControls(game);
             };
+            downloader.ErrorOnDownload += Downloader_ErrorOnDownload;
         }
 
         private void SetDownloader_old(GameDefinition game)
@@ -340,6 +353,7 @@ namespace TorveTix
                 string testquestpath = Path.GetFullPath(Path.Combine(Path.Combine(GlobalValues.PhenomenaDataPath, gameToInstall.GameName), "IsQuest.txt"));
                 if (!File.Exists(testquestpath))
                 {
+                    Directory.CreateDirectory(Path.GetDirectoryName(testquestpath));
                     File.Create(testquestpath).Dispose();
                 }
             }
@@ -586,6 +600,7 @@ namespace TorveTix
                 GlobalFunctions.DisplayInfo(Localization.rm.GetString("ErrorOnDecoding") + " ", Localization.rm.GetString("ErrorOnDecoding_UninstallInformation") + " " + e.Data);
                 Helpers.Logging.LogException<string>("CORRUPT_DOWNLOAD " + downloadedGame.GameName + " : " + e.Data, false);
                 downloadedGame.Status = GameStatus.NotDownloaded;
+                isInstalling = false;
                 Dispatcher.Invoke(() =>
                 {
                     SetControls(downloadedGame);
@@ -614,6 +629,7 @@ namespace TorveTix
             File.Delete(GlobalValues.DownloadLocation + downloadedGame.GameName + ".zip");
 
             downloadedGame.Status = GameStatus.NotDownloaded;
+            isInstalling = false;
             Dispatcher.Invoke(() =>
             {
                 SetControls(downloadedGame);
@@ -640,6 +656,7 @@ namespace TorveTix
             File.Delete(GlobalValues.DownloadLocation + downloadedGame.GameName + ".zip");
 
             downloadedGame.Status = GameStatus.NotDownloaded;
+            isInstalling = false;
             Dispatcher.Invoke(() =>
             {
                 SetControls(downloadedGame);
@@ -657,6 +674,7 @@ namespace TorveTix
         void ProcessInUse(string errorFull)
         {
             downloadedGame.Status = GameStatus.Downloaded;
+            isInstalling = false;
             SetControls(downloadedGame);
             GlobalFunctions.DisplayInfo(Localization.rm.GetString("Error"),
                 Localization.rm.GetString("CloseProcessBefore") + errorFull);

@@ -79,12 +79,16 @@ namespace TorveTix
                 player.DeleteButtonClicked += Player_DeleteButtonClicked;
                 PlayerPanel.Children.Insert(0, player);
                 players.Add(player);
-                NumberOfPlayer.Text = players.Count.ToString();
             }
+            NumberOfPlayer.Text = players.Count.ToString();
             // Eight players is the cap. At eight or more, the "+" tile is hidden.
             if (players.Count >= 8)
             {
                 addPlayerButton.Visibility = Visibility.Hidden;
+            }
+            else
+            {
+                addPlayerButton.Visibility = Visibility.Visible;
             }
         }
 
@@ -205,11 +209,11 @@ namespace TorveTix
 
             NumberOfPlayer.Text = players.Count.ToString();
 
-            // Removing the last player removes the whole group through the same event as the X
-            // button.
+            // Removing the last player removes the whole group as the X button does.
             if (players.Count <= 0)
             {
                 DeleteButtonClicked(this, EventArgs.Empty);
+                ArenaAppManager.DeletePartyAsync(partyID);
             }
         }
 

@@ -29,7 +29,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new(new WinHttpHandler());
+                using HttpClient httpClient = new(new WinHttpHandler());
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
 
@@ -39,7 +39,7 @@ namespace TorveTix
                 {
                     Method = HttpMethod.Get,
                     RequestUri = new Uri(ConstLibrary.LOGIN_URL),
-                    Content = new StringContent("{\"email\": \"" + email + "\", \"password\" : \"" + password + "\"}"),
+                    Content = new StringContent("{\"email\": " + JsonConvert.ToString(email) + ", \"password\" : " + JsonConvert.ToString(password) + "}"),
                 };
                 Trace.WriteLine("-------------------------------");
                 StringContent content = new StringContent("{\"email\": \"" + email + "\", \"password\" : \"" + password + "\"}");
@@ -59,7 +59,7 @@ namespace TorveTix
                     if (responseString.Contains("success"))
                     {
                         var str = await response.Content.ReadAsStringAsync();
-                        Trace.WriteLine("-------------- Respone STring" + str);
+                        Trace.WriteLine("-------------- Respone STring: ***");
                         Trace.WriteLine("Login Online Success ----------------------------");
                     }
                     if (response.IsSuccessStatusCode)
@@ -80,7 +80,7 @@ namespace TorveTix
                         Trace.WriteLine("SessionKey: ***");
                         Trace.WriteLine($"UserSignedUp: {userInfo.UserSignedUp}");
                         Trace.WriteLine("User Email: " + userInfo.Authentication.Email.Email);                   
-                        Trace.WriteLine("-------------- JSON string" + json.ToString());
+                        Trace.WriteLine("-------------- JSON string: ***");
                         // StaticUserInfo must be filled before InitializeLogger, which takes the
                         // arena name from it. A failed attempt clears Email, so after three
                         // failures no user email remains set.
@@ -119,7 +119,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new(new WinHttpHandler());
+                using HttpClient httpClient = new(new WinHttpHandler());
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
 
@@ -127,7 +127,7 @@ namespace TorveTix
                 {
                     Method = HttpMethod.Post,
                     RequestUri = new Uri(ConstLibrary.GET_SESSIONS_URL),
-                    Content = new StringContent("{\"email\": \"" + StaticUserInfo.Email + "\", \"gamename\" : \"" + game + "\", \"sessionkey\" : \"" + StaticUserInfo.SessionKey + "\"}"),
+                    Content = new StringContent("{\"email\": " + JsonConvert.ToString(StaticUserInfo.Email) + ", \"gamename\" : \"" + game + "\", \"sessionkey\" : \"" + StaticUserInfo.SessionKey + "\"}"),
                 };
 
                 try
@@ -172,7 +172,7 @@ namespace TorveTix
         {
             try
             {
-                WebClient client = new WebClient();
+                using WebClient client = new WebClient();
                 client.Encoding = System.Text.Encoding.UTF8;
                 string url = $"{GlobalValues.DownloadDomain}getcompatibility.php?game={gameName}&version={version}";
                 string responseBody = await client.DownloadStringTaskAsync(url);
@@ -184,15 +184,14 @@ namespace TorveTix
                 GlobalFunctions.SerializeFile(GlobalValues.PhenomenaDataPath + gameName, "\\gameCompatibility.json", compatibility, compatibility.GetType());
 
                 Version? launcherVersion = Assembly.GetExecutingAssembly().GetName().Version;
-                // If a bound fails to parse it stays null. With Version's operators, a null
-                // minimum never exceeds the launcher version, so it sets no lower limit. A null
-                // maximum compares as less than any non-null version, so the next check reports
-                // the launcher as incompatible.
+                // If a bound fails to parse it stays null and sets no limit: with Version's
+                // operators a null minimum never exceeds the launcher version, and a null maximum
+                // is not compared.
                 Version.TryParse(compatibility.minlauncher, out Version? minVersionAllowed);
                 Version.TryParse(compatibility.maxlauncher, out Version? maxVersionAllowed);
 
                 if (minVersionAllowed > launcherVersion) { Trace.WriteLine("Launcher is not Compatible : Min version is more than launcher version"); return false; }
-                if (maxVersionAllowed < launcherVersion) { Trace.WriteLine("Launcher is not Compatible : Max version is less than launcher version"); return false; }
+                if (maxVersionAllowed != null && maxVersionAllowed < launcherVersion) { Trace.WriteLine("Launcher is not Compatible : Max version is less than launcher version"); return false; }
 
                 return true;
             }
@@ -212,7 +211,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new(new WinHttpHandler());
+                using HttpClient httpClient = new(new WinHttpHandler());
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 var request = new HttpRequestMessage()
@@ -260,7 +259,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 StringContent content = new StringContent("{\"partyid\" : \"" + partyIDToEnd.ToString() + "\", \"arena\": \"" + StaticUserInfo.ArenaName + "\", \"sessionkey\" : \"" + StaticUserInfo.SessionKey + "\"}");
@@ -293,7 +292,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 StringContent content = new StringContent("{\"partyid\": \"" + partyID.ToString() + "\", \"player\" : \"" + playername + "\", \"arena\" : \"" + StaticUserInfo.ArenaName + "\", \"sessionkey\" : \"" + StaticUserInfo.SessionKey + "\"}");
@@ -326,7 +325,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 StringContent content = new StringContent("{\"partyid\" : \"" + partyIDInGame.ToString() + "\", \"arena\": \"" + StaticUserInfo.ArenaName + "\", \"sessionkey\" : \"" + StaticUserInfo.SessionKey + "\"}");
@@ -359,7 +358,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 StringContent content = new StringContent("{ \"partyid\" : \"" + partyID.ToString() + "\", \"arena\": \"" + StaticUserInfo.ArenaName + "\", \"sessionkey\" : \"" + StaticUserInfo.SessionKey + "\"}");
@@ -392,7 +391,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 StringContent content = new StringContent("{\"partyid\" : \"" + partyIDToDelete.ToString() + "\", \"arena\": \"" + StaticUserInfo.ArenaName + "\",  \"sessionkey\" : \"" + StaticUserInfo.SessionKey + "\"}");
@@ -448,7 +447,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 var json = JsonConvert.SerializeObject(sessionInfo);
@@ -496,7 +495,7 @@ namespace TorveTix
 
             while (retryCount <= 2) // Retry up to MAX_RETRIES times
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
                 var json = JsonConvert.SerializeObject(roundInfo);
