@@ -19,9 +19,9 @@ namespace TorveTix.Tests
 
         public static string Exe(string project, string name) => Path.Combine(Root, project, "bin", Meta("Configuration"), "net48", name);
 
-        public static string FirewallTool => Exe("001_ExitGamesFirewallTool", "ExitGamesFirewallTool.exe");
+        public static string FirewallTool => Exe("ExitGamesFirewallTool", "ExitGamesFirewallTool.exe");
 
-        public static string Installer => Exe("002_PhenomenaInstaller", "PhenomenaInstaller.exe");
+        public static string Installer => Exe("PhenomenaInstaller", "PhenomenaInstaller.exe");
 
         public static string NewTempDir()
         {
