@@ -55,7 +55,6 @@ namespace TorveTix
 
             foreach (GameDefinition gameDefinition in MainPage.gameDefinitions)
             {
-                GameStatus gameStatus = gameDefinition.Status;
                 Grid gameButton = new Grid();
                 // The tile name is what Grid_Clicked stores in gameSelected. Spaces are stripped
                 // because WPF rejects element names that are not valid identifiers, such as "Space
@@ -83,7 +82,7 @@ namespace TorveTix
                     Height = 120
                 };
 
-                TextBlock comingSoonText = new TextBlock
+                TextBlock notInstalledText = new TextBlock
                 {
                     Text = "Not installed",
                     VerticalAlignment = VerticalAlignment.Center,
@@ -97,7 +96,7 @@ namespace TorveTix
                 // last so it draws on top of the logo.
                 gameButton.Children.Add(border);
                 gameButton.Children.Add(gameImage);
-                gameButton.Children.Add(comingSoonText);
+                gameButton.Children.Add(notInstalledText);
 
                 // Only Installed and UpdateAvailable games get a click handler. Every other status
                 // stays inert and shows "Not installed".
@@ -107,13 +106,13 @@ namespace TorveTix
                     {
                         gameSelected = gameButton.Name;
                     }
-                    comingSoonText.Visibility = Visibility.Hidden;
+                    notInstalledText.Visibility = Visibility.Hidden;
                     gameImage.Opacity = 1;
                     gameButton.MouseUp += Grid_Clicked;
                 }
                 else
                 {
-                    comingSoonText.Visibility = Visibility.Visible;
+                    notInstalledText.Visibility = Visibility.Visible;
                     gameImage.Opacity = 0.2;
                     // A disabled border is how IsSelected recognises an unavailable tile, so
                     // deselecting leaves its darker background alone.
@@ -125,7 +124,7 @@ namespace TorveTix
 
                 // This runs after the tile is added to GamesButtons, because Grid_Clicked walks
                 // GamesButtons.Children to recolour every tile.
-                if ((string)gameButton.Name == gameSelected)
+                if (gameButton.Name == gameSelected)
                 {
                     if (gameDefinition.Status == GameStatus.Installed || gameDefinition.Status == GameStatus.UpdateAvailable)
                     {
@@ -147,7 +146,6 @@ namespace TorveTix
 
             foreach (GameDefinition gameDefinition in MainPage.gameDefinitions)
             {
-                GameStatus gameStatus = gameDefinition.Status;
                 Grid gameButton = new Grid();
                 gameButton.Name = gameDefinition.GameName;
 
@@ -175,7 +173,7 @@ namespace TorveTix
                     Height = 120
                 };
 
-                TextBlock comingSoonText = new TextBlock
+                TextBlock notInstalledText = new TextBlock
                 {
                     Text = "Not installed",
                     VerticalAlignment = VerticalAlignment.Center,
@@ -187,7 +185,7 @@ namespace TorveTix
 
                 gameButton.Children.Add(border);
                 gameButton.Children.Add(gameImage);
-                gameButton.Children.Add(comingSoonText);
+                gameButton.Children.Add(notInstalledText);
 
                 if (gameDefinition.Status == GameStatus.Installed || gameDefinition.Status == GameStatus.UpdateAvailable)
                 {
@@ -196,13 +194,13 @@ namespace TorveTix
                         gameSelected = gameDefinition.GameName;
                     }
 
-                    comingSoonText.Visibility = Visibility.Hidden;
+                    notInstalledText.Visibility = Visibility.Hidden;
                     gameImage.Opacity = 1;
                     gameButton.MouseUp += Grid_Clicked;
                 }
                 else
                 {
-                    comingSoonText.Visibility = Visibility.Visible;
+                    notInstalledText.Visibility = Visibility.Visible;
                     gameImage.Opacity = 0.2;
                     border.IsEnabled = false;
                     border.Background = new SolidColorBrush(Color.FromRgb(17, 18, 19));
@@ -210,7 +208,7 @@ namespace TorveTix
 
                 GamesButtons.Children.Add(gameButton);
 
-                if ((string)gameButton.Name == gameSelected && (gameDefinition.Status == GameStatus.Installed || gameDefinition.Status == GameStatus.UpdateAvailable))
+                if (gameButton.Name == gameSelected && (gameDefinition.Status == GameStatus.Installed || gameDefinition.Status == GameStatus.UpdateAvailable))
                 {
                     Grid_Clicked(gameButton, null);
                 }
@@ -223,8 +221,8 @@ namespace TorveTix
         /// </summary>
         private void Grid_Clicked(object sender, MouseButtonEventArgs e)
         {
-            Grid r = sender as Grid;
-            string gameSelectedName = r.Name;
+            Grid gameButton = sender as Grid;
+            string gameSelectedName = gameButton.Name;
             gameSelected = gameSelectedName;
 
             if (GameIsSelected != null)
@@ -235,7 +233,7 @@ namespace TorveTix
             // Every child is cast to Grid, so GamesButtons must hold only tiles built above.
             foreach (Grid item in GamesButtons.Children)
             {
-                if ((string)item.Name == gameSelectedName)
+                if (item.Name == gameSelectedName)
                 {
                     IsSelected(item, true);
                 }
