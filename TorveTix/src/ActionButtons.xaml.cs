@@ -332,9 +332,9 @@ namespace TorveTix
             BtnDownload.IsEnabled = isEnable;
             BtnDownload.Style = FindResource(ressource) as Style;
             BtnDownload.Content = content;
-            BtnDownloadQuest.Visibility = (QuestAvailability) ? (Visibility.Visible) : (Visibility.Collapsed);
-            BtnDownloadQuest.IsEnabled = (QuestAvailability) ? (true) : (false);
-            BtnDownloadQuest.Content = ((QuestAvailability) ? ("Quest Download") : ("Coming Soon"));
+            BtnDownloadQuest.Visibility = QuestAvailability ? Visibility.Visible : Visibility.Collapsed;
+            BtnDownloadQuest.IsEnabled = QuestAvailability;
+            BtnDownloadQuest.Content = QuestAvailability ? "Quest Download" : "Coming Soon";
         }
 
         private void PopulateGameButtons(GameDefinition game)
@@ -346,23 +346,23 @@ namespace TorveTix
         {
             if (!IsAdministrator())
             {
-                Elevate(("NoLogin Install " + gameToInstall.GameName));
+                Elevate("NoLogin Install " + gameToInstall.GameName);
             }
             if (IsQuest)
             {
-                string testquestpath = Path.GetFullPath(Path.Combine(Path.Combine(GlobalValues.PhenomenaDataPath, gameToInstall.GameName), "IsQuest.txt"));
-                if (!File.Exists(testquestpath))
+                string isQuestFile = Path.GetFullPath(Path.Combine(Path.Combine(GlobalValues.PhenomenaDataPath, gameToInstall.GameName), "IsQuest.txt"));
+                if (!File.Exists(isQuestFile))
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(testquestpath));
-                    File.Create(testquestpath).Dispose();
+                    Directory.CreateDirectory(Path.GetDirectoryName(isQuestFile));
+                    File.Create(isQuestFile).Dispose();
                 }
             }
             else
             {
-                string testquestpath = Path.GetFullPath(Path.Combine(Path.Combine(GlobalValues.PhenomenaDataPath, gameToInstall.GameName), "IsQuest.txt"));
-                if (File.Exists(testquestpath))
+                string isQuestFile = Path.GetFullPath(Path.Combine(Path.Combine(GlobalValues.PhenomenaDataPath, gameToInstall.GameName), "IsQuest.txt"));
+                if (File.Exists(isQuestFile))
                 {
-                    File.Delete(testquestpath);
+                    File.Delete(isQuestFile);
                 }
             }
             if (isInstalling) return;
@@ -381,8 +381,7 @@ namespace TorveTix
 
             string extension = ".zip";
             string FilePath = GlobalValues.DownloadLocation + gameToInstall.GameName + extension;
-            string outputPath = Path.GetFullPath(Path.Combine(GlobalValues.InstallLocation, gameToInstall.GameName));
-            outputPath = GlobalValues.InstallLocation;
+            string outputPath = GlobalValues.InstallLocation;
             if (outputPath.Substring(outputPath.Length - 1) == @"\")
             {
                 outputPath += @"\";
@@ -407,9 +406,9 @@ namespace TorveTix
             process.BeginErrorReadLine();
         }
 
-        void ErrorOnInstall(GameDefinition errorOnDownload)
+        void ErrorOnInstall(GameDefinition game)
         {
-            SetControls(errorOnDownload);
+            SetControls(game);
             downloadedGame.Status = GameStatus.NotDownloaded;
             Dispatcher.Invoke(() =>
             {
@@ -449,7 +448,7 @@ namespace TorveTix
             // Check if the application is running as an administrator
             if (!IsAdministrator())
             {
-                Elevate(("NoLogin UnInstall " + gameToUninstall.GameName));
+                Elevate("NoLogin UnInstall " + gameToUninstall.GameName);
             }
             if (!Directory.Exists(GlobalValues.DownloadLocation))
             {
@@ -465,12 +464,12 @@ namespace TorveTix
                 string apkpathQuest = GlobalValues.PhenomenaDataPath + currentGame.GameName + "\\" + currentGame.GameName + "Quest.apk";
                 if (File.Exists(apkpath))
                 {
-                    CustomLogger.Log("---- Uninstalling Focus 3: " + (apkpath) + " -------", "General");
+                    CustomLogger.Log("---- Uninstalling Focus 3: " + apkpath + " -------", "General");
                     OverrideFileToZeroBytes(apkpath);
                 }
                 if (File.Exists(apkpathQuest))
                 {
-                    CustomLogger.Log("---- Uninstalling Quest: " + (apkpathQuest) + " -------", "General");
+                    CustomLogger.Log("---- Uninstalling Quest: " + apkpathQuest + " -------", "General");
                     OverrideFileToZeroBytes(apkpathQuest);
                 }
             }
@@ -703,10 +702,7 @@ namespace TorveTix
 
         private long AvailableSize(string location)
         {
-            DriveInfo currentDrive = new DriveInfo(location);
-            long size = currentDrive.AvailableFreeSpace;
-
-            return size;
+            return new DriveInfo(location).AvailableFreeSpace;
         }
 
         private string ConflictingProcess(string OpeningExecutable)
