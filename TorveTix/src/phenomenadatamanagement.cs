@@ -33,8 +33,7 @@ namespace TorveTix
                 httpClient.Timeout = TimeSpan.FromSeconds(10);
 
 
-                // The JSON body is sent with a GET request. The content declared on the next lines
-                // is built but never sent.
+                // The JSON body is sent with a GET request.
                 var request = new HttpRequestMessage()
                 {
                     Method = HttpMethod.Get,
@@ -42,7 +41,6 @@ namespace TorveTix
                     Content = new StringContent("{\"email\": " + JsonConvert.ToString(email) + ", \"password\" : " + JsonConvert.ToString(password) + "}"),
                 };
                 Trace.WriteLine("-------------------------------");
-                StringContent content = new StringContent("{\"email\": \"" + email + "\", \"password\" : \"" + password + "\"}");
                 Trace.WriteLine(ConstLibrary.LOGIN_URL);
                 Trace.WriteLine("{\"email\": \"" + email + "\", \"password\" : \"***\"}");
                 Trace.WriteLine(request.ToString());
@@ -58,15 +56,12 @@ namespace TorveTix
                     // decided by the status code below.
                     if (responseString.Contains("success"))
                     {
-                        var str = await response.Content.ReadAsStringAsync();
-                        Trace.WriteLine("-------------- Respone STring: ***");
+                        Trace.WriteLine("-------------- Response string: ***");
                         Trace.WriteLine("Login Online Success ----------------------------");
                     }
                     if (response.IsSuccessStatusCode)
                     {
-                        var responseContent = await response.Content.ReadAsStringAsync();
-
-                        JSONNode json = JSON.Parse(responseContent);
+                        JSONNode json = JSON.Parse(responseString);
                         UserInfo userInfo = JsonConvert.DeserializeObject<UserInfo>(json.ToString());
 
                         Trace.WriteLine("User Info: ");
@@ -84,7 +79,7 @@ namespace TorveTix
                         // StaticUserInfo must be filled before InitializeLogger, which takes the
                         // arena name from it. A failed attempt clears Email, so after three
                         // failures no user email remains set.
-                        StaticUserInfo.SetStaticUserInfo(JsonConvert.DeserializeObject<UserInfo>(json.ToString()));
+                        StaticUserInfo.SetStaticUserInfo(userInfo);
                         Logging.InitializeLogger(StaticUserInfo.ArenaName);
                         Trace.WriteLine(" ----- Login Online Success ----");
 
@@ -133,18 +128,16 @@ namespace TorveTix
                 try
                 {
                     var response = await httpClient.SendAsync(request);
-                    var str = await response.Content.ReadAsStringAsync();
+                    string responseString = await response.Content.ReadAsStringAsync();
                     if (response.IsSuccessStatusCode)
                     {
-                        var responseContent = await response.Content.ReadAsStringAsync();
-
-                        JSONNode json = JSON.Parse(responseContent);
+                        JSONNode json = JSON.Parse(responseString);
                         ab.Sessions.Text = json["sessions"].ToString();
                         Trace.WriteLine("Get Sessions number Success game : " + game);
                         break;//Exit the loop after a successful request
                     }else
                     {
-                        Logging.LogBubbleException("Bubble error Fetching Session : " + str);
+                        Logging.LogBubbleException("Bubble error Fetching Session : " + responseString);
 
                         ab.Sessions.Text = "--";
                         retryCount++;
