@@ -210,7 +210,9 @@ void ChangeParty(HttpListenerResponse response, string change, JsonObject json)
                 parties.Remove(party);
                 break;
         }
-        File.WriteAllText(Path.Combine(dataFolder, "parties.json"), all.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+        // Written aside and moved into place, so that a reader never sees a half-written file.
+        File.WriteAllText(Path.Combine(dataFolder, "parties.json.new"), all.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+        File.Move(Path.Combine(dataFolder, "parties.json.new"), Path.Combine(dataFolder, "parties.json"), true);
     }
     Answer(response, 200, "{\"success\":true}");
 }
