@@ -85,17 +85,17 @@ namespace TorveTix
                                 newGroup = false;
                             }
                         }
-                        if (newGroup == true)
+                        if (newGroup)
                         {
                             // Server parties not yet shown are added at the top. The number passed
                             // in is only used for the title, which InitializeGroup then
                             // overwrites.
-                            Group groupExtended = new Group(this.Group.Children.Count);
-                            groupExtended.InitializeGroup(party.partyID, party.partyName, party.arenaName, party.playerList);
-                            groupExtended.SelectButtonClicked += Group_SelectButtonClicked;
-                            groupExtended.DeleteButtonClicked += Group_DeleteButtonClicked;
-                            groupInfos.Add(groupExtended);
-                            this.Group.Children.Insert(0, groupExtended);
+                            Group partyGroup = new Group(this.Group.Children.Count);
+                            partyGroup.InitializeGroup(party.partyID, party.partyName, party.arenaName, party.playerList);
+                            partyGroup.SelectButtonClicked += Group_SelectButtonClicked;
+                            partyGroup.DeleteButtonClicked += Group_DeleteButtonClicked;
+                            groupInfos.Add(partyGroup);
+                            this.Group.Children.Insert(0, partyGroup);
                         }
                     }
 
@@ -167,7 +167,6 @@ namespace TorveTix
                     return;
                 }
             }
-            Group selectedExtended = selected;
             // playersInfos shares the group's own list object, so later additions and removals in
             // the group show up here.
             playersInfos = selected.players;
@@ -177,20 +176,20 @@ namespace TorveTix
             {
                 GroupIsSelected(this, EventArgs.Empty);
             }
-            groupSelected = selectedExtended;
+            groupSelected = selected;
 
             foreach (Group item in groupInfos)
             {
                 // Highlighting is matched on partyID, not on the reference, so groups with the
                 // same ID are highlighted together.
-                if (item.partyID == selectedExtended.partyID)
+                if (item.partyID == selected.partyID)
                 {
-                    IsSelected((Group)item, true);
+                    IsSelected(item, true);
                     item.SelectButton.Visibility = Visibility.Hidden;
                 }
                 else
                 {
-                    IsSelected((Group)item, false);
+                    IsSelected(item, false);
                     item.SelectButton.Visibility = Visibility.Visible;
                 }
             }
