@@ -198,9 +198,8 @@ namespace TorveTix
             Player player = sender as Player;
             PlayerPanel.Children.Remove(player);
             players.Remove(player);
-            string playerName = player.name;
 
-            ArenaAppManager.RemovePlayerFromPartyAsync(partyID, playerName);
+            ArenaAppManager.RemovePlayerFromPartyAsync(partyID, player.name);
 
             if (players.Count < 8)
             {
